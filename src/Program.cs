@@ -90,10 +90,8 @@ namespace PythonTools
                 if (File.Exists(entryPointsFileName))
                 {
                     var entryPoints = PythonEntryPoint.GetEntryPoints(entryPointsFileName);
-                    // Parsed names are lower-cased, so an exe name with capitals never matches
-                    // here.
-                    if (entryPoints.ContainsKey(version))
-                        entryPoint = entryPoints[version];
+                    if (entryPoints.ContainsKey(version.ToLower()))
+                        entryPoint = entryPoints[version.ToLower()];
                 }
             }
 

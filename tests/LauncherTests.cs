@@ -90,6 +90,9 @@ namespace PythonTools.Tests
             Assert.Equal("main\n", Run("tool"));
             Lay("tool-name");
             Assert.Equal("name\n", Run("tool-name"));
+            Lay("MyTool");
+            Write("Lib/site-packages/MyTool/entry_points.txt", "[console_scripts]\nMyTool = tool.cli:main\n");
+            Assert.Equal("main\n", Run("MyTool"));
         }
 
         [Fact]
