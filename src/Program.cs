@@ -98,9 +98,10 @@ namespace PythonTools
             // try app.py, gui_app.py, or __main__.py
             if (entryPoint == null && File.Exists(Path.Combine(basePackagesDir, packageName, "app.py")))
                 entryPoint = new PythonEntryPoint(packageName, packageName + ".app", "main");
-            // These fallbacks always assume a function named main and run as console scripts.
+            // These fallbacks always assume a function named main; gui_app.py runs as a GUI script,
+            // the others as console scripts.
             if (entryPoint == null && File.Exists(Path.Combine(basePackagesDir, packageName, "gui_app.py")))
-                entryPoint = new PythonEntryPoint(packageName, packageName + ".gui_app", "main");
+                entryPoint = new PythonEntryPoint(packageName, packageName + ".gui_app", "main") { ScriptType = ScriptType.gui };
             if (entryPoint == null && File.Exists(Path.Combine(basePackagesDir, packageName, "__main__.py")))
                 entryPoint = new PythonEntryPoint(packageName, packageName + ".__main__", "main");
 

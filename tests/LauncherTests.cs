@@ -105,7 +105,7 @@ namespace PythonTools.Tests
         }
 
         [Fact]
-        public void FallbacksRunAppBeforeMain()
+        public void FallbacksRunAppGuiAppOrMain()
         {
             Lay("tool");
             Write("Lib/site-packages/tool/__main__.py", "def main():\n    print('__main__')\n");
@@ -113,6 +113,9 @@ namespace PythonTools.Tests
             Assert.Equal("app\n", Run("tool"));
             File.Delete(Path.Combine(dist, "Lib/site-packages/tool/app.py"));
             Assert.Equal("__main__\n", Run("tool"));
+            File.Delete(Path.Combine(dist, "Lib/site-packages/tool/__main__.py"));
+            Write("Lib/site-packages/tool/gui_app.py", GuiMain);
+            AssertRunsWithoutWaiting("tool", "Lib/site-packages/tool");
         }
 
         [Fact]
