@@ -53,9 +53,12 @@ namespace PythonTools
             string basePackagesDir = Path.Combine(installDir, "Lib", "site-packages");
             // first, try /entry_points.txt (exactly the exe filename)
             string entryPointsFileName = Path.Combine(Path.GetDirectoryName(exeFileName), "entry_points.txt");
+            string section = "console_scripts";
             if (File.Exists(entryPointsFileName))
                 foreach (var line in File.ReadAllLines(entryPointsFileName))
-                    if (line.Contains("="))
+                    if (line.StartsWith("["))
+                        section = line.Substring(1, line.Length - 2);
+                    else if (line.Contains("="))
                     {
                         string name = line.Split("=".ToCharArray())[0].Trim();
                         string module = line.Split("=".ToCharArray())[1].Trim();
@@ -65,8 +68,8 @@ namespace PythonTools
                         module = module.Split(":".ToCharArray())[0].Trim();
                         if (name == baseName)
                         {
-                            // Entry points built here keep the default ScriptType, console.
-                            entryPoint = new PythonEntryPoint(baseName, module, function);
+                            // Entries under [gui_scripts] are GUI scripts, the others console scripts.
+                            entryPoint = new PythonEntryPoint(baseName, module, function) { ScriptType = section == "gui_scripts" ? ScriptType.gui : ScriptType.console };
                             break;
                         }
                     }
