@@ -146,10 +146,13 @@ namespace PythonTools
             var process = new Process();
             process.StartInfo = pStartInfo;
             process.Start();
-            // Only console scripts are waited on; a GUI script keeps running after the launcher
-            // exits.
+            // Only console scripts are waited on, and their exit code is handed on; a GUI script
+            // keeps running after the launcher exits.
             if (entryPoint.ScriptType == ScriptType.console)
+            {
                 process.WaitForExit();
+                Environment.ExitCode = process.ExitCode;
+            }
         }
 
         /// <summary>
