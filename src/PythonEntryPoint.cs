@@ -76,17 +76,17 @@ namespace PythonTools
         {
             var entrypoints = new Dictionary<string, PythonEntryPoint>();
             // Entries before any [section] header are treated as console scripts.
-            string consoleScriptsSection = "console_scripts";
+            string section = "console_scripts";
             foreach (var line in lines.Where(IsNotComment))
             {
                 if (line.StartsWith("["))
-                    consoleScriptsSection = line.Substring(1, line.Length - 2);
+                    section = line.Substring(1, line.Length - 2);
                 else
                 {
                     var entryPoint = PythonEntryPoint.Parse(line);
                     // Any section other than gui_scripts, including unrelated ones, yields console
                     // entry points.
-                    entryPoint.ScriptType = consoleScriptsSection == "gui_scripts" ? ScriptType.gui : ScriptType.console;
+                    entryPoint.ScriptType = section == "gui_scripts" ? ScriptType.gui : ScriptType.console;
                     // Add throws ArgumentException on a duplicate name, even across sections.
                     entrypoints.Add(entryPoint.Name, entryPoint);
                 }
